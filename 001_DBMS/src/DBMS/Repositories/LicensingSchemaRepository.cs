@@ -1,0 +1,14 @@
+using Npgsql;
+using PostgreSql.Existence;
+using PostgreSql.Manage;
+
+namespace DBMS;
+
+internal static class LicensingSchemaRepository
+{
+    internal const int LicensingSchemaVersion = 2;
+
+    internal static void EnsureSchema(PostgreSQL database)
+    {
+    }
+}
