@@ -1,0 +1,6 @@
+namespace Models;
+
+public class ReplaceUserPasswordRequest
+{
+    public string? Password { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Models;
+
+public class SaveUserAccessRequest
+{
+    public Guid IdUser { get; set; }
+    public AccessLevel AccessLevel { get; set; }
+}
