@@ -233,7 +233,7 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;",
                 });
         }
 
-        internal object? ExecuteDataRow<T>(string query, List<NpgsqlParameter>? parameters) where T : new()
+        internal T? ExecuteDataRow<T>(string query, List<NpgsqlParameter>? parameters) where T : new()
         {
             return ExecuteOnConnection(
                 (connection, transaction) =>
@@ -241,7 +241,7 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;",
                     using var command = CreateCommand(query, connection, transaction, parameters);
                     using var reader = command.ExecuteReader(CommandBehavior.Default);
 
-                    return reader.Read() ? (object?)DataReaderToObject<T>(reader) : null;
+                    return reader.Read() ? DataReaderToObject<T>(reader) : default;
                 });
         }
 

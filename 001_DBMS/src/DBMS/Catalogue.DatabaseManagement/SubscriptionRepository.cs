@@ -16,7 +16,7 @@ public sealed class SubscriptionRepository : CatalogueRepository
     {
     }
 
-    public Guid Add(Subscription subscription, Guid? idUserSuperAdmin)
+    public Guid Add(Subscription subscription, Guid? idUserSuperAdmin = null)
     {
         var id = Guid.NewGuid();
         subscription.StartDate = PostgreSQL.NormalizeDateTimeForStorage(subscription.StartDate);

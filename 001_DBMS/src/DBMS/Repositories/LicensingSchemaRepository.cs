@@ -1,6 +1,4 @@
 using Npgsql;
-using PostgreSql.Existence;
-using PostgreSql.Manage;
 
 namespace DBMS;
 
