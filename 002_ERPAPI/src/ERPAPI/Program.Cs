@@ -67,11 +67,13 @@ namespace ERPAPI
             {
             });
             builder.Services.AddScoped<ServerSDK.ValidateModelFilter>();
+            ServerSDK.OpenApiBootstrap.AddBillingOpenApi(builder.Services, "ERPAPI", typeof(Program).Assembly, typeof(Models.Response<>).Assembly);
 
             var app = builder.Build();
             app.UseForwardedHeaders();
             app.UseDefaultFiles();
             app.UseStaticFiles();
+            ServerSDK.OpenApiBootstrap.UseBillingOpenApi(app);
 
             app.MapControllers();
             app.MapFallbackToFile("index.html");
