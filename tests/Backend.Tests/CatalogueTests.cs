@@ -61,6 +61,17 @@ public sealed class CatalogueTests(CatalogueFixture catalogue)
 
         Assert.Equal("committed", DB.Subscription.Get(subscription)!.ExternalId);
     }
+
+    private sealed class AccessRow
+    {
+        public AccessLevel? AccessLevel { get; set; }
+    }
+
+    [Fact]
+    public void RowsMapIntegerColumnsOntoNullableEnums()
+    {
+        Assert.Equal(AccessLevel.Admin, DB.ExecuteDataRow<AccessRow>("SELECT 2 AS access_level;", null)!.AccessLevel);
+    }
 }
 
 public sealed class SchemaTests

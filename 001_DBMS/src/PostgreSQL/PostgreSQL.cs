@@ -390,11 +390,11 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;",
                     case TypeCode.Int16:
                     case TypeCode.Int32:
                     case TypeCode.Int64:
-                        if (prop.PropertyType.IsEnum)
+                        if (targetType.IsEnum)
                         {
                             if (value != null)
                             {
-                                prop.SetValue(obj, Enum.ToObject(prop.PropertyType, value));
+                                prop.SetValue(obj, Enum.ToObject(targetType, value));
                             }
                         }
                         else if (value != null)
