@@ -60,6 +60,16 @@ public sealed class CatalogueTests(CatalogueFixture catalogue)
         }
 
         Assert.Equal("committed", DB.Subscription.Get(subscription)!.ExternalId);
+
+        Assert.ThrowsAny<Exception>(() =>
+        {
+            using var failing = DB.BeginTransaction();
+            DB.ExecuteNonQuery("CREATE TEMP TABLE deferred_check (id int UNIQUE DEFERRABLE INITIALLY DEFERRED); INSERT INTO deferred_check VALUES (1), (1);");
+            failing.Commit();
+        });
+        using (DB.BeginTransaction())
+        {
+        }
     }
 
     private sealed class AccessRow

@@ -23,10 +23,15 @@ public sealed class CatalogueTransaction : IDisposable
 
     public void Dispose()
     {
-        if (!_committed)
-            _transaction.Rollback();
-
-        _transaction.Dispose();
-        _database.ReleaseTransactionLease();
+        try
+        {
+            if (!_committed)
+                _transaction.Rollback();
+        }
+        finally
+        {
+            _transaction.Dispose();
+            _database.ReleaseTransactionLease();
+        }
     }
 }
