@@ -399,8 +399,7 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;",
                         }
                         else if (value != null)
                         {
-                            var nonNullableType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                            prop.SetValue(obj, Convert.ChangeType(value, nonNullableType));
+                            prop.SetValue(obj, Convert.ChangeType(value, targetType));
                         }
                         break;
 

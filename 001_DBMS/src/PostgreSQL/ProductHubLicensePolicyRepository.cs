@@ -39,7 +39,7 @@ namespace DBMS
 
         public ProductHubLicensePolicy? FindByProductType(ProductTypeEnum productType)
         {
-            return (ProductHubLicensePolicy?)Database.ExecuteDataRow<ProductHubLicensePolicy>(
+            return Database.ExecuteDataRow<ProductHubLicensePolicy>(
                 $$"""
                 SELECT {{SelectColumns}}
                 FROM product_hub_license_policy

@@ -27,7 +27,7 @@ WHERE id_user = @IdUser
         if (accessLevel == null)
             throw new InvalidOperationException("Access level not found.");
 
-        return (AccessLevel)(int)accessLevel.Value;
+        return (AccessLevel)accessLevel.Value;
     }
 
     /// <summary>
