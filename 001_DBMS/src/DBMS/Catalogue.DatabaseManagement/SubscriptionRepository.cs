@@ -54,7 +54,7 @@ VALUES (
     @SubscriptionLicense,
     @SubscriptionData);
 INSERT INTO user_access (id_user, id_subscription, access_level)
-VALUES (@IdUser, @Id, 1);",
+VALUES (@IdUser, @Id, @AccessLevel);",
             [
                 new NpgsqlParameter("@Id", id),
                 new NpgsqlParameter("@ProductType", (int)subscription.ProductType),
@@ -65,7 +65,8 @@ VALUES (@IdUser, @Id, 1);",
                 new NpgsqlParameter("@AutoRenewal", subscription.AutoRenewal),
                 new NpgsqlParameter("@SubscriptionLicense", subscriptionLicense),
                 new NpgsqlParameter("@SubscriptionData", subscriptionData),
-                new NpgsqlParameter("@IdUser", idUserSuperAdmin.Value)
+                new NpgsqlParameter("@IdUser", idUserSuperAdmin.Value),
+                new NpgsqlParameter("@AccessLevel", (int)AccessLevel.SuperAdmin)
             ]);
         }
         else
